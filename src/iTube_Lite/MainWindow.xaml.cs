@@ -71,6 +71,7 @@ namespace iTube_Lite
         }
         private void btnAll_Click(object sender, RoutedEventArgs e)
         {
+            _audio = false;
             lockGui();
             this.progressBar1.Visibility = Visibility.Visible;
             this.progressBar1.IsIndeterminate = true;
@@ -194,6 +195,9 @@ namespace iTube_Lite
 
                     progressBar1.Value = 0;
                         Activate();
+                    // Download Audio downloaded the video to tmpFile; its sound is extracted now.
+                    if (_audio)
+                        toMp3(tmpFile);
 
                 }
             }

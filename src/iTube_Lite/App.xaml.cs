@@ -1,0 +1,9 @@
+namespace iTube_Lite
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App
+    {
+    }
+}
