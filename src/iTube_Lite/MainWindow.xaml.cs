@@ -177,7 +177,7 @@ namespace iTube_Lite
         private void wc_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
             // Only a cancelled download stops the handler here, and then the inputs stay locked. A
-            // failed download that was not cancelled falls through to the size check.
+            // failed download that was not cancelled is reported by the catch below.
             if (e.Cancelled)
             {
                 MessageBox.Show(e.Error.Message, "iTube Lite");
@@ -185,6 +185,8 @@ namespace iTube_Lite
             }
             try
             {
+                if (e.Error != null)
+                    throw e.Error;
                 FileInfo fi = new FileInfo(tmpFile);
 
                 // A file shorter than 4 bytes is treated as a failed download.
@@ -206,6 +208,9 @@ namespace iTube_Lite
                 Activate();
                 MessageBox.Show("Error: "+er.Message, "iTube Lite");
             }
+            // The audio temp file holds the whole video; the sound has been extracted from it by now.
+            if (_audio)
+                File.Delete(tmpFile);
             // This runs on every path that gets past the cancellation check, so the window always
             // returns to its compact state.
             unlockGui();
@@ -381,17 +386,18 @@ namespace iTube_Lite
                 req.Method = "POST";
                 req.ContentLength = 0;
                 req.ContentType = "application/x-www-form-urlencoded";
-                HttpWebResponse res = (HttpWebResponse)req.GetResponse();
-                StreamReader sr = new StreamReader(res.GetResponseStream());
-                string strResponse;
-                strResponse = sr.ReadToEnd();
-                sr.Close();
+                using (HttpWebResponse res = (HttpWebResponse)req.GetResponse())
+                using (StreamReader sr = new StreamReader(res.GetResponseStream()))
+                {
+                    string strResponse;
+                    strResponse = sr.ReadToEnd();
 
 
 
 
 
-                return strResponse;
+                    return strResponse;
+                }
             }
             catch (Exception)
             {
