@@ -208,7 +208,8 @@ namespace iTube_Lite
                 Activate();
                 MessageBox.Show("Error: "+er.Message, "iTube Lite");
             }
-            // The audio temp file holds the whole video; the sound has been extracted from it by now.
+            // The audio temp file holds the whole video. It is no longer needed, whether or not its
+            // sound could be extracted.
             if (_audio)
                 File.Delete(tmpFile);
             // This runs on every path that gets past the cancellation check, so the window always
