@@ -279,25 +279,25 @@ namespace iTube_Lite
                 throw new ExecutionEngineException(
                     "Youtube has changed something in video parameters. Try to update iTube Lite to resolve problem.");
 
-            string buffer2 = buffer.Substring(begin + beginSWF_ARGS.Length, end - (begin + beginSWF_ARGS.Length));
+            string swfArgs = buffer.Substring(begin + beginSWF_ARGS.Length, end - (begin + beginSWF_ARGS.Length));
 
-            string beginTagessis = "\"video_id\": \"";
-            string endTagessis = "\"";
+            string beginTag = "\"video_id\": \"";
+            string endTag = "\"";
             // This takes the text between "video_id": " and the next quote. If the marker is
             // missing, IndexOf returns -1 and Substring throws. That exception is caught by the
             // callers' catch blocks.
-            string varVideo_id = buffer2.Substring(buffer2.IndexOf(beginTagessis),
-                                                   buffer2.IndexOf(endTagessis,
-                                                                   buffer2.IndexOf(beginTagessis) +
-                                                                   beginTagessis.Length) - buffer2.IndexOf(beginTagessis))
-                .Substring(beginTagessis.Length);
+            string varVideo_id = swfArgs.Substring(swfArgs.IndexOf(beginTag),
+                                                   swfArgs.IndexOf(endTag,
+                                                                   swfArgs.IndexOf(beginTag) +
+                                                                   beginTag.Length) - swfArgs.IndexOf(beginTag))
+                .Substring(beginTag.Length);
 
-            beginTagessis = "\"t\": \"";
+            beginTag = "\"t\": \"";
 
-            string varT = buffer2.Substring(buffer2.IndexOf(beginTagessis),
-                                            buffer2.IndexOf(endTagessis,
-                                                            buffer2.IndexOf(beginTagessis) + beginTagessis.Length) -
-                                            buffer2.IndexOf(beginTagessis)).Substring(beginTagessis.Length);
+            string varT = swfArgs.Substring(swfArgs.IndexOf(beginTag),
+                                            swfArgs.IndexOf(endTag,
+                                                            swfArgs.IndexOf(beginTag) + beginTag.Length) -
+                                            swfArgs.IndexOf(beginTag)).Substring(beginTag.Length);
 
             // An empty value for either parameter is rejected, even when both markers were found.
             if (string.IsNullOrEmpty(varVideo_id) || string.IsNullOrEmpty(varT))
