@@ -126,7 +126,6 @@ namespace iTube_Lite
             }
 
 
-            WebClient wc;
             // The file type the user chose decides the quality. For example, ".mp4" adds "&fmt=18"
             // to the link. Any other extension gets ".flv" added to the file name and no fmt
             // value.
@@ -148,7 +147,7 @@ namespace iTube_Lite
             tmpFile = savePath;
             try
             {
-                wc = new WebClient();
+                WebClient wc = new WebClient();
                 wc.DownloadProgressChanged += new DownloadProgressChangedEventHandler(wc_DownloadProgressChanged);
                 wc.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(wc_DownloadFileCompleted);
                 // The download runs asynchronously. Progress and completion come back through the
@@ -305,9 +304,7 @@ namespace iTube_Lite
 
             // Both parameters are joined into the download link. The caller may still add an fmt
             // value.
-            string link = "http://youtube.com/get_video?video_id=" + varVideo_id + "&t=" + varT;
-
-            return link;
+            return "http://youtube.com/get_video?video_id=" + varVideo_id + "&t=" + varT;
         }
 
         /// <summary>
@@ -390,14 +387,7 @@ namespace iTube_Lite
                 using (HttpWebResponse res = (HttpWebResponse)req.GetResponse())
                 using (StreamReader sr = new StreamReader(res.GetResponseStream()))
                 {
-                    string strResponse;
-                    strResponse = sr.ReadToEnd();
-
-
-
-
-
-                    return strResponse;
+                    return sr.ReadToEnd();
                 }
             }
             catch (Exception)
@@ -523,8 +513,7 @@ namespace iTube_Lite
 
             try
             {
-                WebClient wc;
-                wc = new WebClient();
+                WebClient wc = new WebClient();
                 wc.DownloadProgressChanged +=
                 new DownloadProgressChangedEventHandler(wc_DownloadProgressChanged);
                 wc.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(wc_DownloadFileCompleted);
